@@ -286,7 +286,7 @@ namespace WelbeVio
         }
 
         /// <summary>
-        /// Overriding SetVisibleCore keeps the form hidden even though Application.Run asks to show
+        /// Overriding SetVisibleCore keeps the form hidden even though Main's Show asks to show
         /// it. Everything below runs only on the first call, guarded by ready.
         /// </summary>
         protected override void SetVisibleCore(bool v)
@@ -436,7 +436,7 @@ namespace WelbeVio
                     Environment.Exit(0);
                 };
                 t.Start();
-                Application.Run(app);
+                app.Show(); Application.Run();
                 return 0;
             }
             // The named mutex allows a single instance per session; a second launch shows a notice
@@ -448,7 +448,7 @@ namespace WelbeVio
                     MessageBox.Show("ネコ仕分けはもう動いています（タスクトレイのネコ）", "ネコ仕分け");
                     return 0;
                 }
-                Application.Run(new App(null));
+                new App(null).Show(); Application.Run();
             }
             return 0;
         }
