@@ -22,6 +22,7 @@ namespace WelbeVio.Tests
         {
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(Home, true);
         }
 
         /// <summary>Writes the settings, clears the history and returns a new empty folder.</summary>
