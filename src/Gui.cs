@@ -72,6 +72,8 @@ namespace WelbeVio
                 app.SaveAll();
             };
             save.Click += (s, e) => { apply(); Close(); };
+            // The dialog is shown modelessly, where a DialogResult alone does not close it.
+            close.Click += (s, e) => Close();
             now.Click += (s, e) =>
             {
                 // Pending edits are applied first so sorting uses the rules as currently shown.
@@ -282,6 +284,7 @@ namespace WelbeVio
             m.Items.Add(new ToolStripMenuItem("Windows の起動時に動かす", null, (s, e) => SetStartup(!File.Exists(StartupLnk()))) { Checked = File.Exists(StartupLnk()) });
             m.Items.Add("終わる", null, (s, e) => { tray.Visible = false; Application.Exit(); });
             m.Opening += (s, e) => { };
+            if (tray.ContextMenuStrip != null) { tray.ContextMenuStrip.Dispose(); }
             tray.ContextMenuStrip = m;
         }
 

@@ -37,7 +37,7 @@ namespace WelbeVio
             // Full-width comma, full-width semicolon and the ideographic space are separators too.
             // Example: "jpg, .JPG 、 png" gives "jpg", "jpg", "png" before Distinct, so duplicates
             // collapse to one entry.
-            return (s ?? "").Split(new char[] { ' ', ',', '、', ';', '；', '\u3000', '\t' },
+            return (s ?? "").Split(new char[] { ' ', ',', '，', '、', ';', '；', '\u3000', '\t' },
                                    StringSplitOptions.RemoveEmptyEntries)
                 .Select(x => x.Trim().TrimStart('.').ToLowerInvariant())
                 .Where(x => x.Length > 0).Distinct().ToList();

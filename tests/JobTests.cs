@@ -130,6 +130,11 @@ namespace WelbeVio.Tests
             Assert.Equal(new[] { "pdf", "ps" }, next.Sorting.Rules[1].Exts);
             Assert.False(next.Sorting.Rules[0].On);
             Assert.True(next.Sorting.ByMonth);
+            // 閉じる and Esc close the modeless dialog.
+            var again = new Settings(next);
+            again.Show();
+            again.CancelButton.PerformClick();
+            Assert.True(again.IsDisposed);
         }
 
         [Fact]
