@@ -10,10 +10,10 @@ namespace WelbeVio
         public static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid id, uint flags, IntPtr token, out IntPtr path);
 
         [DllImport("kernel32.dll")]
-        public static extern bool SetProcessWorkingSetSize(IntPtr p, IntPtr a, IntPtr b);
+        public static extern bool SetProcessWorkingSetSize(IntPtr process, IntPtr minimum, IntPtr maximum);
 
         [DllImport("user32.dll")]
-        public static extern bool SetProcessDpiAwarenessContext(IntPtr v);
+        public static extern bool SetProcessDpiAwarenessContext(IntPtr context);
 
         public static string Downloads()
         {
