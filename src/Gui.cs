@@ -22,8 +22,7 @@ namespace WelbeVio
             BackColor = Color.White;
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { }
 
-            var root = new Label { Text = "見張るフォルダ: " + app.Sorting.Root, Left = 12, Top = 10, Width = 520, AutoEllipsis = true, ForeColor = Color.DimGray };
-            Controls.Add(root);
+            Controls.Add(new Label { Text = "見張るフォルダ: " + app.Sorting.Root, Left = 12, Top = 10, Width = 520, AutoEllipsis = true, ForeColor = Color.DimGray });
 
             Controls.Add(new Label { Text = "仕分ける", Left = 12, Top = 34, Width = 70, ForeColor = Color.FromArgb(150, 90, 0) });
             Controls.Add(new Label { Text = "フォルダ名", Left = 104, Top = 34, Width = 96, ForeColor = Color.FromArgb(150, 90, 0) });
