@@ -282,7 +282,6 @@ namespace WelbeVio
             // whether the file is there now.
             m.Items.Add(new ToolStripMenuItem("Windows の起動時に動かす", null, (s, e) => SetStartup(!File.Exists(StartupLnk()))) { Checked = File.Exists(StartupLnk()) });
             m.Items.Add("終わる", null, (s, e) => { tray.Visible = false; Application.Exit(); });
-            m.Opening += (s, e) => { };
             if (tray.ContextMenuStrip != null) { tray.ContextMenuStrip.Dispose(); }
             tray.ContextMenuStrip = m;
         }
